@@ -13,3 +13,14 @@ namespace ExternalMusicLibrary
 	    public WPLBody Body {set;get;}
     }
 }
+
+namespace ExternalMusicLibrary
+{
+    // The <head> of a .wpl file.
+    [System.Serializable()]
+    public class WPLHead
+    {
+        [XmlElement("title")]
+        public string Title {set;get;}
+    }
+}

@@ -4,6 +4,11 @@ using System.IO;
 
 namespace ExternalMusicLibrary
 {
+	public enum IoControlCode : uint
+	{
+		IOCTL_STORAGE_QUERY_PROPERTY = 0x2D1400
+	}
+
 	public class Win32API_GetDriveBusType
 	{
 		public enum STORAGE_BUS_TYPE

@@ -159,8 +159,8 @@ namespace LibVantageProxy
 						gestureObjects[i].positionConfidence = gestureEvent.objects[i].PositionConfidence;
 						gestureObjects[i].orientationConfidence = gestureEvent.objects[i].OrientationConfidence;
 						gestureObjects[i].gestureConfidence = gestureEvent.objects[i].GestureConfidence;
-						gestureObjects[i].flags = gestureEvent.objects[i].flags;
-						gestureObjects[i].mask = gestureEvent.objects[i].mask;
+						gestureObjects[i].flags = (TGestureFlags)gestureEvent.objects[i].flags;
+						gestureObjects[i].mask = (TGestureMask)gestureEvent.objects[i].mask;
 					}
 
 					// and dispatch them by event handler

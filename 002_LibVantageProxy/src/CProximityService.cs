@@ -160,8 +160,8 @@ namespace LibVantageProxy
 						proximityObjects[i].phi = proximityEvent.objects[i].phi;
 						proximityObjects[i].confidence = proximityEvent.objects[i].confidence;
 						proximityObjects[i].index = proximityEvent.objects[i].index;
-						proximityObjects[i].flags = proximityEvent.objects[i].flags;
-						proximityObjects[i].mask = proximityEvent.objects[i].mask;
+						proximityObjects[i].flags = (TProximityFlags)proximityEvent.objects[i].flags;
+						proximityObjects[i].mask = (TProximityMask)proximityEvent.objects[i].mask;
 					}
 
 					// and dispatch them by event handler

@@ -1,0 +1,8 @@
+namespace ExternalMusicLibrary
+{
+    public static class ExternalMusicLibrary
+    {
+        // Turns on the library's trace messages; the caller sets it.
+        public static bool RegKeyDumpMsg = false;
+    }
+}
