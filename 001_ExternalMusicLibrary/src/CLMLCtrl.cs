@@ -38,6 +38,7 @@ namespace ExternalMusicLibrary
             _nativeMethod = new CLMLCtrlNativeMethod();
 
             _ConnectToCLMLSvcWorker = new BackgroundWorker();
+            _ConnectToCLMLSvcWorker.WorkerSupportsCancellation = true;
             _ConnectToCLMLSvcWorker.DoWork += new DoWorkEventHandler(ConnectToCLMLSvcWorker_DoWork);
             _ConnectToCLMLSvcWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ConnectToCLMLSvcWorker_RunWorkerCompleted);
         }
@@ -150,16 +151,17 @@ namespace ExternalMusicLibrary
             lock (this)
             {
                 _IsCLMLConnected = false;
-                // When the work was cancelled, reading e.Result throws InvalidOperationException;
-                // when DoWork threw, it rethrows that error.
-                if ((bool)e.Result)
+                // e.Result is read only when the work completed: after a cancel or an error,
+                // reading it throws.
+                if (!e.Cancelled && e.Error == null && (bool)e.Result)
                 {
                     _IsCLMLConnected = true;
                 }
 
                 // Raise the event by using the () operator.
                 if (_IsCLMLConnected && CLMLConnectedEvent != null)
-                    CLMLConnectedEvent.BeginInvoke(this, EventArgs.Empty, new AsyncCallback(AsyncCLMLConnectedEventCompleted), CLMLConnectedEvent);
+                    foreach (EventHandler handler in CLMLConnectedEvent.GetInvocationList())
+                        handler.BeginInvoke(this, EventArgs.Empty, new AsyncCallback(AsyncCLMLConnectedEventCompleted), handler);
             }
         }
 
@@ -558,9 +560,7 @@ namespace ExternalMusicLibrary
             int id = GetDBByPath(folderPath);
             SetDatabaseID(id);
 
-            // The bRescursive argument is not passed on; scanning always runs non-recursive with
-            // the ID from the path.
-            _nativeMethod.ScanFolder(folderPath, false, 10, id);
+            _nativeMethod.ScanFolder(folderPath, bRescursive, 10, id);
 
             return true;
         }
@@ -608,10 +608,9 @@ namespace ExternalMusicLibrary
 
                 if (@":\" == rtName.Substring(1, 2))
                 {
-                    // A drive letter maps to a negative ID from its letter's offset from 'A', e.g.
-                    // "E:\" gives 69 - 65 = 4, so lowercase letters give different values than
-                    // uppercase ones.
-                    id = rtName[0] - 65;
+                    // A removable drive's database ID is its letter's offset from 'A' in either
+                    // case, e.g. "E:\" and "e:\" both give 69 - 65 = 4.
+                    id = char.ToUpper(rtName[0]) - 65;
                 }
             }
             // for client-host share style
@@ -668,9 +667,10 @@ namespace ExternalMusicLibrary
                 args.nContext = cbStructure.nContext;
 
                 // BeginInvoke runs the handlers on a thread-pool thread, so the native callback
-                // thread never waits on subscribers; it requires a single-cast delegate, so more
-                // than one subscriber throws ArgumentException here.
-                CallbackEvent.BeginInvoke(this, args, new AsyncCallback(AsyncCallbackEventCompleted), CallbackEvent);
+                // thread never waits on subscribers; it takes a single-cast delegate, so each
+                // subscriber is invoked on its own.
+                foreach (EventHandler<CallbackEventArgs> handler in CallbackEvent.GetInvocationList())
+                    handler.BeginInvoke(this, args, new AsyncCallback(AsyncCallbackEventCompleted), handler);
             }
 
             // Always reports success to the native caller, whether or not anyone is subscribed.
@@ -750,8 +750,7 @@ namespace ExternalMusicLibrary
         }
 
         /// <summary>
-        /// Only the path list is used; every group is registered with all flags zero, whatever the
-        /// other arguments say.
+        /// Each group of paths is registered with the thumbnail flags given.
         /// </summary>
         public void SetInterestItems(List<string> strPathList, int nDatabaseID = Database_ID_Main, int bMiniThumb = 0, int bSmallThumb = 0, int bMediumThumb = 0, int bLargeThumb = 0, int bAlbumArt = 1, int bMetaData = 1, int bAppendFirst = 1, int bAppendLast = 0 )
         {
@@ -760,7 +759,7 @@ namespace ExternalMusicLibrary
             // combined the result from each DB
             foreach (KeyValuePair<int, List<string>> pair in retDic)
             {
-                _nativeMethod.SetInterestItems(pair.Value, pair.Key, 0, 0, 0, 0);
+                _nativeMethod.SetInterestItems(pair.Value, pair.Key, bMiniThumb, bSmallThumb, bMediumThumb, bLargeThumb);
             }
         }
 

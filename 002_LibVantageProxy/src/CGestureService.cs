@@ -109,7 +109,7 @@ namespace LibVantageProxy
 						threadReciever.Abort();
 						threadReciever.Join(new TimeSpan(0, 0, 1));
 					} catch {
-						System.Console.WriteLine("[CProximityService] [Shutdown] Can't normally stop receiver thread");
+						System.Console.WriteLine("[CGestureService] [Shutdown] Can't normally stop receiver thread");
 						// no problem to dispose ...
 					}
 				}

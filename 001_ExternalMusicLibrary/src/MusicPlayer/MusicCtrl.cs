@@ -422,7 +422,7 @@ namespace ExternalMusicLibrary.MusicPlayer {
         }
 
         // private member.
-        private List<Song> _playingList;
+        private List<Song> _playingList = new List<Song>();
         private Song _playingSong;
         private int _playingIndex = -1;
 

@@ -155,14 +155,14 @@ namespace ExternalMusicLibrary.MusicPlayer
                 Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicQTPlayer.cs] Get_Position");
                 Double fPos = MusicQTPlayer_GetCurrentPos(_pEngine);
                 if (fPos > 0)
-                    return new TimeSpan(((Int64) fPos) * 1000000);
+                    return new TimeSpan(((Int64) fPos) * TimeSpan.TicksPerSecond);
                 else
                     return TimeSpan.Zero;
             }
             set
             {
                 Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicQTPlayer.cs] Set_Position");
-                Double fPos = value.Ticks / 1000000.0;
+                Double fPos = value.Ticks / (Double)TimeSpan.TicksPerSecond;
                 MusicQTPlayer_SetCurrentPos(_pEngine, fPos);
             }
         }
