@@ -250,7 +250,7 @@ namespace Tests
             ctrl.AsyncConnectToCLMLSvc();
             Thread.Sleep(300);
             ctrl.CancelConnectToCLMLSvc();
-            Thread.Sleep(600);
+            Thread.Sleep(1000);
             Assert.False(ctrl.IsReady);
             Assert.False(connectedEvent);
 
