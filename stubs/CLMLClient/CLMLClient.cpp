@@ -217,6 +217,8 @@ Change Scan(const ustr& event, const ustr& folder, bool recursive, int db) {
     return change;
 }
 
+bool OfAlbum(const SongRec& s, const ustr& album) { return s.album == album; }
+
 std::vector<const SongRec*> SortedSongs(bool (*keep)(const SongRec&, const ustr&), const ustr& key, bool byFileName) {
     std::vector<const SongRec*> found;
     for (const SongRec& s : songs)
@@ -241,7 +243,7 @@ RecordID RecordRow(const SongRec& s) { return RecordID{s.id, Hold(s.path)}; }
 fs::path AlbumArt(const ustr& identifier, bool isAlbum) {
     ustr song;
     if (isAlbum) {
-        auto found = SortedSongs([](const SongRec& s, const ustr& k) { return s.album == k; }, identifier, false);
+        auto found = SortedSongs(OfAlbum, identifier, false);
         if (found.empty()) return fs::path();
         song = found[0]->path;
     } else {
@@ -360,7 +362,7 @@ int CLML_GetSongListByQueryCmd(const char16_t* cmd, const char16_t* param1, cons
     ustr command = Arg(cmd), key = Arg(param1);
     std::vector<const SongRec*> found;
     if (command == u"MusicSpecificAlbumSortByName")
-        found = SortedSongs([](const SongRec& s, const ustr& k) { return s.album == k; }, key, false);
+        found = SortedSongs(OfAlbum, key, false);
     else if (command == u"MusicSpecificArtistSortByName")
         found = SortedSongs([](const SongRec& s, const ustr& k) { return s.artist == k; }, key, false);
     else if (command == u"MusicSpecificGenreSortByName")
@@ -411,7 +413,7 @@ int CLML_GetAlbumListByQueryCmd(const char16_t* cmd, const char16_t* param1, con
     std::vector<AlbumRow> made;
     if (command == u"MusicFullPathByAlbumAndAlbumArtist") {
         ustr artist = Arg(param2);
-        for (const SongRec* s : SortedSongs([](const SongRec& s, const ustr& k) { return s.album == k; }, key, false))
+        for (const SongRec* s : SortedSongs(OfAlbum, key, false))
             if (s->artist == artist) made.push_back(AlbumRow{Hold(s->album), Hold(s->artist), AlbumID(*s), Hold(s->path)});
         return Give(made, rows);
     }

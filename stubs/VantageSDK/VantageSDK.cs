@@ -23,7 +23,7 @@ namespace VantageSystem
 	/// <summary>The sensor's side of the service.</summary>
 	public static class VantageSensor
 	{
-		internal static readonly object Sync = new object();
+		private static readonly object Sync = new object();
 		private static readonly List<EventQueue> queues = new List<EventQueue>();
 		private static WorldVolume volume = new WorldVolume { xmin = -1000, ymin = -1000, width = 2000, height = 2000 };
 
