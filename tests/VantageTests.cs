@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using LibVantageProxy;
 using VantageGesture;
 using VantageProximity;
@@ -24,6 +25,13 @@ namespace Tests
             {
                 for (int i = 0; i < proximityObjectsCount; i++) Proximities.Add(proximityObjects[i]);
             }
+        }
+
+        private class Remover : IVantageCallback
+        {
+            public Action OnProximity;
+            public void OnGestureEvent(IntPtr source, long timestamp, TGestureObject[] gestureObjects, int gestureObjectsCount) { }
+            public void OnProximityEvent(IntPtr source, long timestamp, TProximityObject[] proximityObjects, int proximityObjectsCount) { OnProximity(); }
         }
 
         private static T Next<T>(BlockingCollection<T> events)
@@ -62,12 +70,12 @@ namespace Tests
                     Assert.Equal(8, closed.id);
                     Assert.False(closed.isOpen);
                     Assert.Equal(0, closed.xInPixel);
-                    Assert.Equal(screen.Height, closed.yInPixel);
+                    Assert.Equal(0, closed.yInPixel);
 
                     TProximityObject near = Next(recorder.Proximities);
                     Assert.Equal(9u, near.id);
                     Assert.Equal(screen.Width, near.xInPixel);
-                    Assert.Equal(0, near.yInPixel);
+                    Assert.Equal(screen.Height, near.yInPixel);
                     Assert.Equal(TProximityMask.PROXIMITYEVENTF_POSITIONINFO, near.mask);
                 }
             }
@@ -78,6 +86,28 @@ namespace Tests
                 services.DisableProximity(first);
                 services.DisableProximity(second);
             }
+        }
+
+        [Fact]
+        public void CallbacksCanLeaveFromTheirOwnHandlers()
+        {
+            VantageSensor.ServiceFound = true;
+            CServiceCollection services = new CServiceCollection();
+            // The first leaves before the last has the event; the last leaving stops the service.
+            Remover first = new Remover(), last = new Remover();
+            ManualResetEventSlim removed = new ManualResetEventSlim();
+            first.OnProximity = () => services.DisableProximity(first);
+            last.OnProximity = () => { services.DisableProximity(last); removed.Set(); };
+            services.EnableProximity(first);
+            services.EnableProximity(last);
+            VantageSensor.PostProximityEvent(1, new VantageProximityObject { id = 1 });
+            Assert.True(removed.Wait(TimeSpan.FromSeconds(1.5)), "the last callback did not leave");
+            // Started again for the next callback.
+            Recorder recorder = new Recorder();
+            services.EnableProximity(recorder);
+            VantageSensor.PostProximityEvent(2, new VantageProximityObject { id = 2 });
+            Assert.Equal(2u, Next(recorder.Proximities).id);
+            services.DisableProximity(recorder);
         }
 
         [Fact]

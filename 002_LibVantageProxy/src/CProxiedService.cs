@@ -74,6 +74,7 @@ namespace LibVantageProxy
 		/// <exception cref="Exception" />
 		/// <param name="callback">callback you want to remove from receiving event. </param>
 		public void RemoveCallback(IVantageCallback callback) {
+			Service service = default(Service);
 			// critical section below ...
 			lock (this) {
 				// Removing an unknown callback throws before the service is touched.
@@ -81,16 +82,22 @@ namespace LibVantageProxy
 					throw new ArgumentException("Callback isn't registered.");
 				}
 
-				// The last callback leaving stops the service.
-				if (service != null && callbacks.Count == 0) {
-					if (!service.Shutdown()) {
-						// If shutdown fails, the callback is already removed but the service stays
-						// set and running.
-						throw new Exception("Can't shutdown service in \"" + service.GetType().Name + "\"");
-					}
+				// The last callback leaving stops the service. It is shut down after the lock is
+				// released, so a receiver thread waiting on the lock to dispatch an event can
+				// finish before Shutdown joins it.
+				if (this.service != null && callbacks.Count == 0) {
+					service = this.service;
 					// Reset so the next AddCallback starts a fresh instance.
-					service = default(Service);
+					this.service = default(Service);
 				}
+			}
+			if (service != null && !service.Shutdown()) {
+				// If shutdown fails, the callback is already removed but the service is set back
+				// and stays running.
+				lock (this) {
+					if (this.service == null) this.service = service;
+				}
+				throw new Exception("Can't shutdown service in \"" + service.GetType().Name + "\"");
 			}
 		}
 
@@ -103,8 +110,9 @@ namespace LibVantageProxy
 		public void onProximityEvent(IntPtr source, long timestamp, TProximityObject[] proximityObjects) {
 			// critical section below ...
 			lock (this) {
-				// dispatch the event to all registered callbacks.
-				foreach (KeyValuePair<IVantageCallback, IVantageCallback> o in callbacks) {
+				// dispatch the event to all registered callbacks, over a copy so a callback can
+				// remove itself from inside its handler.
+				foreach (KeyValuePair<IVantageCallback, IVantageCallback> o in new List<KeyValuePair<IVantageCallback, IVantageCallback>>(callbacks)) {
 					// The lock is held during each call, so Add and Remove wait until every
 					// callback has returned.
 					IVantageCallback proxiedCallback = o.Value;
@@ -121,7 +129,7 @@ namespace LibVantageProxy
 			// critical section below ...
 			lock (this) {
 				// dispatch the event to all registered callbacks.
-				foreach (KeyValuePair<IVantageCallback, IVantageCallback> o in callbacks) {
+				foreach (KeyValuePair<IVantageCallback, IVantageCallback> o in new List<KeyValuePair<IVantageCallback, IVantageCallback>>(callbacks)) {
 					IVantageCallback proxiedCallback = o.Value;
 					proxiedCallback.OnGestureEvent(source, timestamp, gestureObjects, gestureObjects.Length);
 				}

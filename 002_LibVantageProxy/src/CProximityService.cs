@@ -65,6 +65,9 @@ namespace LibVantageProxy
 
 					// create and start thread for receiving event loop
 					threadReciever = new Thread(new ThreadStart(ReceiverEntry));
+					// A background thread, so a host that exits without removing its callbacks
+					// is not kept alive by the receiver blocked on the next event.
+					threadReciever.IsBackground = true;
 					threadReciever.Start();
 					success = true;
 				} catch {
@@ -102,8 +105,9 @@ namespace LibVantageProxy
 					return false;
 				}
 
-				// stop thread for receiving event loop
-				if (!threadReciever.Join(new TimeSpan(0, 0, 2))) {
+				// stop thread for receiving event loop; called from that thread (a callback removing
+				// itself), it is not joined: Unregister already ends its loop.
+				if (threadReciever != Thread.CurrentThread && !threadReciever.Join(new TimeSpan(0, 0, 2))) {
 					try {
 						// If the thread has not finished, force it. ReceiverEntry catches the
 						// abort and exits.
@@ -132,6 +136,9 @@ namespace LibVantageProxy
 		/* implementation details */
 
 		private void ReceiverEntry() {
+			// Read once, so a Shutdown from inside a callback that clears the field still lets
+			// the loop end on the unregistered service's null event.
+			IVantageProximityIntf baseService = this.baseService;
 			try {
 				// This call blocks for the next event. A null event is the only normal way out of
 				// the loop.

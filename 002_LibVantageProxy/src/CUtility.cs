@@ -30,8 +30,9 @@ namespace LibVantageProxy
 		/// <param name="y">the y world position</param>
 		/// <param name="bounds">bounds of screen region</param>
 		public static long GetYInPixel(IScreenDimensions screenDimensions, long y, System.Drawing.Rectangle bounds) {
-			// Same mapping on the vertical axis, measured from ymin.
-			y -= screenDimensions.WorldVolume.ymin;
+			// Same mapping on the vertical axis, measured down from the volume's top edge
+			// (ymin + height), since world y grows upward and pixel y downward.
+			y = screenDimensions.WorldVolume.ymin + screenDimensions.WorldVolume.height - y;
 			// Scale by Height/height, then round by adding 0.5 and truncating.
 			return (long)(0.5 + (double)y * (double)bounds.Height / screenDimensions.WorldVolume.height);
 		}
