@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Reflection;
+using System.Threading;
 using ExternalMusicLibrary;
 using ExternalMusicLibrary.MusicPlayer;
 using Xunit;
@@ -43,6 +45,22 @@ namespace Tests
 
             Assert.Equal("Play now", strings.GetString("IDS_PLAY"));
             Assert.Equal("IDS_MISSING", strings.GetString("IDS_MISSING"));
+
+            // Mexican Spanish reads the Spanish folder.
+            string espDir = Directory.CreateDirectory(Path.Combine(langDir, "..", "ESP")).FullName;
+            File.WriteAllText(Path.Combine(espDir, "Smartlet.xml"),
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><Strings><String id=\"IDS_PLAY\" value=\"Reproducir\"/></Strings>");
+            CultureInfo culture = Thread.CurrentThread.CurrentUICulture;
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo("es-MX");
+            try
+            {
+                strings.Init();
+                Assert.Equal("Reproducir", strings.GetString("IDS_PLAY"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = culture;
+            }
         }
 
         [Fact]
@@ -73,6 +91,22 @@ namespace Tests
 
             Assert.Equal(1, ctrl.PlayIndex);
             Assert.Same(songs[1], ctrl.CurrentSong);
+        }
+
+        [Fact]
+        public void SongListKeepsItsIdMapInStepWithTheList()
+        {
+            SongList list = new SongList();
+            list.Add(new Song { RecordID = 1 });
+            // A second song with id 1 is refused and not kept.
+            Assert.Throws<ArgumentException>(() => list.Add(new Song { RecordID = 1 }));
+            Assert.Equal(1, list.Count);
+
+            // The replaced song's id goes with it.
+            list.Add(new Song { RecordID = 2 });
+            list[1] = new Song { RecordID = 3 };
+            Assert.False(list.ContainsRecordID(2));
+            Assert.Equal(1, list.IndexOfRecordID(3));
         }
     }
 }

@@ -259,6 +259,7 @@ namespace ExternalMusicLibrary
                 foreach (KeyValuePair<int, List<string>> pair in retDic)
                 {
                     List<MediaLib_RecordID> rList = _nativeMethod.GetSongListByPathList(pair.Value, pair.Key, nwatchingType);
+                    if (rList == null) return null;
                     // A group with no records is registered as interest items so the service can
                     // pick the files up in a later scan.
                     if (rList.Count > 0)
@@ -455,9 +456,9 @@ namespace ExternalMusicLibrary
 
                 List<MediaLib_GetAlbumListResult> records =
                     _nativeMethod.GetAlbumListByQueryCmd("MusicFullPathByAlbumAndAlbumArtist", album.AlbumName, album.AlbumArtist, "", -99);
+                if (records == null) return null;
                 List<string> retlist = new List<string>();
 
-                // A null result from the query is not checked here and would throw in this loop.
                 foreach (MediaLib_GetAlbumListResult item in records)
                 {
                     retlist.Add(item.mediaFullPath);
@@ -653,7 +654,10 @@ namespace ExternalMusicLibrary
             MediaLib_CallbackEntry cbStructure = (MediaLib_CallbackEntry)Marshal.PtrToStructure(pCBEntry, typeof(MediaLib_CallbackEntry));
             System.Diagnostics.Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, string.Format("[CLMLCtrl.cs] MediaLibCallbackFunc event={0} subevent={1} type={2}", cbStructure.strEvent, cbStructure.strSubEvent, cbStructure.strType));
 
-            if (CallbackEvent != null)
+            // Read once, so an UnInitialize clearing the event between the check and the call
+            // does not leave a null here.
+            EventHandler<CallbackEventArgs> callbackEvent = CallbackEvent;
+            if (callbackEvent != null)
             {
                 CallbackEventArgs args = new CallbackEventArgs();
                 args.strEvent = cbStructure.strEvent;
@@ -669,7 +673,7 @@ namespace ExternalMusicLibrary
                 // BeginInvoke runs the handlers on a thread-pool thread, so the native callback
                 // thread never waits on subscribers; it takes a single-cast delegate, so each
                 // subscriber is invoked on its own.
-                foreach (EventHandler<CallbackEventArgs> handler in CallbackEvent.GetInvocationList())
+                foreach (EventHandler<CallbackEventArgs> handler in callbackEvent.GetInvocationList())
                     handler.BeginInvoke(this, args, new AsyncCallback(AsyncCallbackEventCompleted), handler);
             }
 
@@ -808,11 +812,14 @@ namespace ExternalMusicLibrary
             if (_nativeMethod == null) return false;
             List<MediaLib_WatchFolder> retList = new List<MediaLib_WatchFolder>();
             retList = _nativeMethod.GetWatchingList();
-            _WatchFolderList = new List<string>();
+            // Filled before it is published, so another thread that finds the static list set
+            // never sees it half built.
+            List<string> watchFolderList = new List<string>();
             foreach (MediaLib_WatchFolder item in retList)
             {
-                _WatchFolderList.Add(item.watchFolderPath);
+                watchFolderList.Add(item.watchFolderPath);
             }
+            _WatchFolderList = watchFolderList;
             return true;
         }
     }

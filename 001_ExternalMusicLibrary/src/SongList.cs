@@ -43,10 +43,10 @@ namespace ExternalMusicLibrary {
                 throw new ArgumentNullException("ExternalMusicLibrary.SongList.Add(Song): Null argument");
             bool bInvokeChange = false;
             lock (this) {
-                _songList.Add(item);
-                // Dictionary.Add throws on a duplicate RecordID, and by then the song is already
-                // in _songList, so the two collections no longer hold the same songs.
+                // Dictionary.Add throws on a duplicate RecordID before the song reaches _songList,
+                // so the two collections stay in step.
                 _songIDMap.Add(item.RecordID, item);
+                _songList.Add(item);
                 bInvokeChange = true;
             }
             if (bInvokeChange)
@@ -82,7 +82,10 @@ namespace ExternalMusicLibrary {
                 // Removal by reference: when the item is not in the list, nothing changes and no
                 // event fires.
                 if (item != null && _songList.Contains(item)) {
-                    _songIDMap.Remove(item.RecordID);
+                    // The map entry goes only when it is this song's, not another's with the same id.
+                    Song mapped;
+                    if (_songIDMap.TryGetValue(item.RecordID, out mapped) && mapped == item)
+                        _songIDMap.Remove(item.RecordID);
                     _songList.Remove(item);
                     bInvokeChange = true;
                 }
@@ -96,7 +99,9 @@ namespace ExternalMusicLibrary {
                 // Only the upper bound is checked; a negative index reaches the list indexer,
                 // which throws.
                 if (index < _songList.Count) {
-                    _songIDMap.Remove(_songList[index].RecordID);
+                    Song mapped;
+                    if (_songIDMap.TryGetValue(_songList[index].RecordID, out mapped) && mapped == _songList[index])
+                        _songIDMap.Remove(_songList[index].RecordID);
                     _songList.RemoveAt(index);
                     bInvokeChange = true;
                 }
@@ -180,9 +185,11 @@ namespace ExternalMusicLibrary {
             }
             set {
                 lock (this) {
+                    // The replaced song's map entry goes with it, then the new song's id is set.
+                    Song mapped;
+                    if (_songIDMap.TryGetValue(_songList[index].RecordID, out mapped) && mapped == _songList[index])
+                        _songIDMap.Remove(_songList[index].RecordID);
                     _songList[index] = value;
-                    // The map entry for the replaced song's RecordID is left in place; only the
-                    // new song's id is set.
                     _songIDMap[value.RecordID] = value;
                 }
                 InvokeItemChanged();

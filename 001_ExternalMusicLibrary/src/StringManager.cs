@@ -46,6 +46,7 @@ public class StringManager
             RegistryKey machineKey = Registry.LocalMachine;
             machineKey = machineKey.OpenSubKey(MUSIC_KEYPATH);
             object objVendorValue = machineKey.GetValue("Vendor");
+            machineKey.Close();
             strVendor = (string)objVendorValue;
         }
         catch
@@ -81,7 +82,7 @@ public class StringManager
         {
             cultureName = "CHT";
         }
-        else if (cultureName == "ESN") // ES-MX
+        else if (cultureName == "ESN" || cultureName == "ESM") // ES-ES, ES-MX
         {
             cultureName = "ESP";
         }
@@ -99,6 +100,7 @@ public class StringManager
         {
             machineKey = machineKey.OpenSubKey(MUSIC_KEYPATH);
             object objUILang = machineKey.GetValue(LANGKEY_KEYNAME);
+            machineKey.Close();
             return (string)objUILang;
         }
         catch (Exception)
@@ -150,6 +152,7 @@ public class StringManager
                     break;
             }
         }
+        localXmlTextReader.Close();
         return true;
     }
 

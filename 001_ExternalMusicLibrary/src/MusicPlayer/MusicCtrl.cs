@@ -39,9 +39,8 @@ namespace ExternalMusicLibrary.MusicPlayer {
                 return false;
             }
 
-            // PlayIndex equal to Count would pass this check, but the PlayIndex setter already
-            // turns any out-of-range value into -1, and GetPlayer returns null for -1.
-            if (PlayIndex < 0 || PlayIndex > _playingList.Count)
+            // The list is the caller's, so it may have shrunk since PlayIndex was set.
+            if (PlayIndex < 0 || PlayIndex >= _playingList.Count)
                 return false;
 
             _isClick = isClick;
@@ -63,6 +62,7 @@ namespace ExternalMusicLibrary.MusicPlayer {
                 // file exists and successfully open
                 player.Position = TimeSpan.Zero;
                 player.Play();
+                _failedSongs.Clear();
                 // Set only after a successful open, so PlaySongChanged fires only for a song that
                 // started.
                 PlayingSong = song;
@@ -75,17 +75,19 @@ namespace ExternalMusicLibrary.MusicPlayer {
 
         /// <summary>
         /// Skips to the next song after a failed open. InvokeOpenFileFail first lowers PlayIndex by
-        /// one when a handler is attached, so Next then comes back to the same index.
+        /// one when a handler is attached, so Next then comes back to the same index. A song that
+        /// fails again before any song has opened means that none left can play, and playback stops.
         /// </summary>
         private void OpenFileFail() {
             Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicCtrl.cs] OpenFileFail");
+            bool failedBefore = !_failedSongs.Add(CurrentSong);
             InvokeOpenFileFail();
-            if (_playingList.Count == 0) {
+            if (_playingList.Count == 0 || failedBefore) {
+                _failedSongs.Clear();
                 InvokeErrorMessage("No Available Song");
                 Stop();
                 return;
             }
-            // Every song failing in a row keeps this chain of calls going with no limit.
             Next(false);
         }
 
@@ -425,6 +427,8 @@ namespace ExternalMusicLibrary.MusicPlayer {
         private List<Song> _playingList = new List<Song>();
         private Song _playingSong;
         private int _playingIndex = -1;
+        // The songs that failed to open since the last one that opened.
+        private HashSet<Song> _failedSongs = new HashSet<Song>();
 
         private bool _isClick;
 

@@ -155,7 +155,7 @@ namespace ExternalMusicLibrary.MusicPlayer
                 Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicQTPlayer.cs] Get_Position");
                 Double fPos = MusicQTPlayer_GetCurrentPos(_pEngine);
                 if (fPos > 0)
-                    return new TimeSpan(((Int64) fPos) * TimeSpan.TicksPerSecond);
+                    return new TimeSpan((Int64)(fPos * TimeSpan.TicksPerSecond));
                 else
                     return TimeSpan.Zero;
             }
@@ -194,8 +194,7 @@ namespace ExternalMusicLibrary.MusicPlayer
             Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicQTPlayer.cs] Pause");
             if (_pEngine != IntPtr.Zero)
             {
-                MusicQTPlayer_Pause(_pEngine);
-                return true;
+                return MusicQTPlayer_Pause(_pEngine);
             }
             return false;
         }
@@ -205,8 +204,7 @@ namespace ExternalMusicLibrary.MusicPlayer
             Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicQTPlayer.cs] Play");
             if (_pEngine != IntPtr.Zero)
             {
-                MusicQTPlayer_Play(_pEngine);
-                return true;
+                return MusicQTPlayer_Play(_pEngine);
             }
             return false;
         }
@@ -218,9 +216,9 @@ namespace ExternalMusicLibrary.MusicPlayer
             if (_pEngine != IntPtr.Zero)
             {
                 _doingStop = true;
-                MusicQTPlayer_Stop(_pEngine);
+                Boolean bRet = MusicQTPlayer_Stop(_pEngine);
                 _doingStop = false;
-                return true;
+                return bRet;
             }
             return false;
         }
@@ -228,6 +226,8 @@ namespace ExternalMusicLibrary.MusicPlayer
         public Boolean PlayPause()
         {
             Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicQTPlayer.cs] PlayPause");
+            if (PlayState == MusicState.Play)
+                return Pause();
             return Play();
         }
        //event

@@ -24,6 +24,13 @@ namespace ExternalMusicLibrary.MusicPlayer
 
         public bool Uninitialize()
         {
+            if (_pEngine != null)
+            {
+                _pEngine.MediaEnded -= new EventHandler(_pEngine_MediaEnded);
+                _pEngine.MediaFailed -= new EventHandler<ExceptionEventArgs>(_pEngine_MediaFailed);
+                _pEngine.ScriptCommand -= new EventHandler<MediaScriptCommandEventArgs>(_pEngine_ScriptCommand);
+                _pEngine.Dispatcher.Invoke(new Action(() => { _pEngine.Stop(); _pEngine.Close(); }));
+            }
             _pEngine = null;
             return true;
         }
@@ -87,6 +94,10 @@ namespace ExternalMusicLibrary.MusicPlayer
             if (PlayState == MusicState.Pause)
             {
                 return Play();
+            }
+            if (PlayState == MusicState.Play)
+            {
+                return Pause();
             }
             return false;
         }
@@ -153,11 +164,8 @@ namespace ExternalMusicLibrary.MusicPlayer
 
         private void _pEngine_ScriptCommand(object sender, EventArgs e)
         {
+            // A script command embedded in the media is no failure of playback.
             Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicWMPlayer.cs] ScriptCommand event: ");
-            if (MediaFailed != null)
-            {
-                MediaFailed(this, e);
-            }
         }
     }
 }
