@@ -31,6 +31,12 @@ namespace ExternalMusicLibrary {
                 throw new ArgumentNullException("ExternalMusicLibrary.SongList.SongList(List<Song>): Null argument");
             Reset(songlist);
         }
+        // Drops the song's map entry only when it is this song's, not another's with the same id.
+        private void UnmapSong(Song song) {
+            Song mapped;
+            if (_songIDMap.TryGetValue(song.RecordID, out mapped) && mapped == song)
+                _songIDMap.Remove(song.RecordID);
+        }
         public bool ContainsRecordID(int id) {
             bool retval;
             lock (this) {
@@ -82,10 +88,7 @@ namespace ExternalMusicLibrary {
                 // Removal by reference: when the item is not in the list, nothing changes and no
                 // event fires.
                 if (item != null && _songList.Contains(item)) {
-                    // The map entry goes only when it is this song's, not another's with the same id.
-                    Song mapped;
-                    if (_songIDMap.TryGetValue(item.RecordID, out mapped) && mapped == item)
-                        _songIDMap.Remove(item.RecordID);
+                    UnmapSong(item);
                     _songList.Remove(item);
                     bInvokeChange = true;
                 }
@@ -99,9 +102,7 @@ namespace ExternalMusicLibrary {
                 // Only the upper bound is checked; a negative index reaches the list indexer,
                 // which throws.
                 if (index < _songList.Count) {
-                    Song mapped;
-                    if (_songIDMap.TryGetValue(_songList[index].RecordID, out mapped) && mapped == _songList[index])
-                        _songIDMap.Remove(_songList[index].RecordID);
+                    UnmapSong(_songList[index]);
                     _songList.RemoveAt(index);
                     bInvokeChange = true;
                 }
@@ -186,9 +187,7 @@ namespace ExternalMusicLibrary {
             set {
                 lock (this) {
                     // The replaced song's map entry goes with it, then the new song's id is set.
-                    Song mapped;
-                    if (_songIDMap.TryGetValue(_songList[index].RecordID, out mapped) && mapped == _songList[index])
-                        _songIDMap.Remove(_songList[index].RecordID);
+                    UnmapSong(_songList[index]);
                     _songList[index] = value;
                     _songIDMap[value.RecordID] = value;
                 }
