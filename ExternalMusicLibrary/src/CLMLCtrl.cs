@@ -793,15 +793,13 @@ namespace ExternalMusicLibrary
             if (_nativeMethod == null) return false;
 
             int nID = GetDBByPath(pszFolderPath);
-            bool bResult = _nativeMethod.MonitorFolder(pszFolderPath, nID, bRecursive);
-            return bResult;
+            return _nativeMethod.MonitorFolder(pszFolderPath, nID, bRecursive);
         }
 
         public bool DiscardFolder(string pszFolderPath)
         {
             if (_nativeMethod == null) return false;
-            bool bResult = _nativeMethod.DiscardFolder(pszFolderPath);
-            return bResult;
+            return _nativeMethod.DiscardFolder(pszFolderPath);
         }
 
         public static List<string> _WatchFolderList;
@@ -810,8 +808,7 @@ namespace ExternalMusicLibrary
             // Returns false without touching _WatchFolderList, so callers that go on to iterate it
             // can still see null.
             if (_nativeMethod == null) return false;
-            List<MediaLib_WatchFolder> retList = new List<MediaLib_WatchFolder>();
-            retList = _nativeMethod.GetWatchingList();
+            List<MediaLib_WatchFolder> retList = _nativeMethod.GetWatchingList();
             // Filled before it is published, so another thread that finds the static list set
             // never sees it half built.
             List<string> watchFolderList = new List<string>();

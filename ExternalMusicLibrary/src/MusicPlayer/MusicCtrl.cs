@@ -27,7 +27,7 @@ namespace ExternalMusicLibrary.MusicPlayer {
         /// through OpenFileFail.
         /// </summary>
         public bool Play(int index = -1, bool isClick = false) {
-            Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, string.Format("[MusicCtrl.cs] Play"));
+            Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicCtrl.cs] Play");
             if (index == -1 && PlayState == MusicState.Pause)
                 return PlayPause();
 
@@ -49,7 +49,7 @@ namespace ExternalMusicLibrary.MusicPlayer {
             // engines happens here.
             IMusicPlayer player = GetPlayer();
             if (player == null) {
-                Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, string.Format("[MusicCtrl.cs] Play: get player failed"));
+                Trace.WriteLineIf(ExternalMusicLibrary.RegKeyDumpMsg, "[MusicCtrl.cs] Play: get player failed");
                 return false;
             }
 

@@ -15,9 +15,9 @@ namespace ExternalMusicLibrary.MusicPlayer
         private struct QTCallbackObj
         {
             [MarshalAs(UnmanagedType.LPWStr)]
-            public string str1;
+            public string strEvent;
             [MarshalAs(UnmanagedType.LPWStr)]
-            public string str2;
+            public string strSubEvent;
             [MarshalAs(UnmanagedType.LPWStr)]
             public string str3;
             [MarshalAs(UnmanagedType.LPWStr)]
@@ -236,12 +236,12 @@ namespace ExternalMusicLibrary.MusicPlayer
 
         private Boolean QTCallbackFunc(QTCallbackObj cbEntry)
         {
-            switch (cbEntry.str1)
+            switch (cbEntry.strEvent)
             {
                 case "MediaProtected":
                     break;
                 case "MediaState":
-                    switch (cbEntry.str2)
+                    switch (cbEntry.strSubEvent)
                     {
                         case "STATE_UNDEFINED":
                             break;

@@ -42,8 +42,7 @@ namespace ExternalMusicLibrary.MusicPlayer
             if (_pEngine == null)
                 return false;
 
-            Uri mptest = new Uri(source);
-            _pEngine.Open(mptest);
+            _pEngine.Open(new Uri(source));
             _source = source;
             return true;
         }
