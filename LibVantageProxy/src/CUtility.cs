@@ -20,7 +20,7 @@ namespace LibVantageProxy
 			// Scale by Width/width, then add 0.5 and truncate to round. With xmin=-1000,
 			// width=2000 and Width=1920, x=0 gives 1000*1920/2000 = 960. Negative offsets truncate
 			// toward zero.
-			return (long)(0.5 + (double)x * (double)bounds.Width / screenDimensions.WorldVolume.width);
+			return (long)(0.5 + (double)x * bounds.Width / screenDimensions.WorldVolume.width);
 		}
 
           /// <summary>
@@ -34,7 +34,7 @@ namespace LibVantageProxy
 			// (ymin + height), since world y grows upward and pixel y downward.
 			y = screenDimensions.WorldVolume.ymin + screenDimensions.WorldVolume.height - y;
 			// Scale by Height/height, then round by adding 0.5 and truncating.
-			return (long)(0.5 + (double)y * (double)bounds.Height / screenDimensions.WorldVolume.height);
+			return (long)(0.5 + (double)y * bounds.Height / screenDimensions.WorldVolume.height);
 		}
 	}
 }
